@@ -37,6 +37,10 @@ namespace MStarJournal
 		{
 			SyncLogger.Info(Tag, "Start Service...");
 
+			// The log files are set up before devices are started, so lines raised while a device
+			// starts reach the journal and debug files.
+			Initialize();
+
 			// Subscribe to device add/remove events
 			_explorer.DeviceAddedEvent +=
 				explorer_DeviceAddedEvent;
@@ -51,10 +55,6 @@ namespace MStarJournal
 			{
 				OpenDevice(device);
 			}
-
-			// The log files are set up after devices are started, so lines raised before this
-			// point reach no journal file and _dbgInfo is still null.
-			Initialize();
 		}
 
 		/// <summary>
@@ -226,7 +226,7 @@ namespace MStarJournal
 				{
 					if (key != null)
 					{
-						path = (String) key.GetValue("Location");
+						path = (String) key.GetValue("Location", path);
 						String fileName = (string) key.GetValue("Name");
 
 						SyncLogger.Info(Tag, "Location = " + path);
@@ -268,9 +268,9 @@ namespace MStarJournal
 						if (!info.Enabled)
 						{
 							object objValue = key.GetValue("Enabled");
-							// Logging is enabled when "Enabled" is absent, not a DWORD, or 0; a
-							// non-zero DWORD turns it off.
-							if(objValue == null || (!(objValue is int)) || ((int)objValue == 0))
+							// Logging is enabled when "Enabled" is absent, not a DWORD, or a
+							// non-zero DWORD; 0 turns it off.
+							if(objValue == null || (!(objValue is int)) || ((int)objValue != 0))
 							{
 								info.Enabled = true;
 							}
