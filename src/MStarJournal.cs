@@ -336,17 +336,15 @@ namespace MStarJournal
 		{
 			// The base Journal key is always added; numbered keys Journal1, Journal2, ... follow
 			// until the first missing number.
-			LogInfo info = GetLogInfo(JournalRegistryPath);
-
-			_logInfo.Add(info);
+			_logInfo.Add(GetLogInfo(JournalRegistryPath));
 
 			int i = 1;
 			while(true)
 			{
-				string regPath = JournalRegistryPath + "" + i;
+				string regPath = JournalRegistryPath + i;
 
 				// -- check if this registry key exists
-				if(!(Registry.LocalMachine.OpenSubKey(regPath) != null))
+				if(Registry.LocalMachine.OpenSubKey(regPath) == null)
 					break;
 				// -- get the journaling info for this key
 				_logInfo.Add(GetLogInfo(regPath));
