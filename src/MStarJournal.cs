@@ -249,19 +249,19 @@ namespace MStarJournal
 								{
 									// An unusable name keeps only the timestamp, e.g. "(2024-01-31
 									// 12-30-05Z).txt".
-									path += "\\" + "(" + GetTimeStamp() + ")" + ".txt";
+									path += "\\(" + GetTimeStamp() + ").txt";
 									SyncLogger.Error(Tag, "The registry key : " + key + " contains an invalid log file name: " + fileName +
 									                                           ".  " + path + " will be used instead.");
 								}
 								else
 								{
-									path += "\\" + fileName + "(" + GetTimeStamp() + ")" + ".txt";
+									path += "\\" + fileName + "(" + GetTimeStamp() + ").txt";
 								}
 								SyncLogger.Info(Tag, "Path = " + path);
 							}
 							else
 							{
-								path += "\\" + "(" + GetTimeStamp() + ")" + ".txt";
+								path += "\\(" + GetTimeStamp() + ").txt";
 							}
 						}
 
@@ -286,7 +286,7 @@ namespace MStarJournal
 					{
 						// Without a usable folder the file goes to the root of the current drive.
 						if(path.Length == 0)
-							path += "\\" + "(" + GetTimeStamp() + ")" + ".txt";
+							path += "\\(" + GetTimeStamp() + ").txt";
 
 						path = System.IO.Path.GetFullPath(path);
 
@@ -322,7 +322,7 @@ namespace MStarJournal
 				if (!(e is System.ComponentModel.Win32Exception))
 				{
 					SyncLogger.Error(Tag,
-					                 (e) + " Exception occurred in Logger.Initialize(): " + e.Message);
+					                 e + " Exception occurred in Logger.Initialize(): " + e.Message);
 					throw;
 				}
 			}
