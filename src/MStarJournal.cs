@@ -344,8 +344,11 @@ namespace MStarJournal
 				string regPath = JournalRegistryPath + i;
 
 				// -- check if this registry key exists
-				if(Registry.LocalMachine.OpenSubKey(regPath) == null)
-					break;
+				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(regPath))
+				{
+					if(key == null)
+						break;
+				}
 				// -- get the journaling info for this key
 				_logInfo.Add(GetLogInfo(regPath));
 				i++;
